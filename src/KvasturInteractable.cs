@@ -10,7 +10,7 @@ namespace GardaDex
     /// Companion-side interaction and shop builder. The attached Trader is only a data holder
     /// handed to StoreGui. It is kept disabled and its item list is rebuilt on every trade command.
     /// </summary>
-    public class KvasturInteractable : MonoBehaviour, Interactable
+    public class KvasturInteractable : MonoBehaviour, Interactable, Hoverable
     {
         private enum ShopCategory
         {
