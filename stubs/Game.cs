@@ -526,7 +526,7 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     internal const float LookRange = 20f;
     internal static readonly List<Player> Players = new List<Player>();
-    internal readonly Inventory m_inventory = new Inventory(32);
+    internal Inventory m_inventory = new Inventory(32);
     internal readonly HashSet<string> m_uniqueKeys = new HashSet<string>();
     internal long m_playerID;
 

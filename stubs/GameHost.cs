@@ -22,6 +22,7 @@ namespace Host
         private const int StartingCoins = 5000;
         private readonly Action<string> output;
         private readonly GameObject manager;
+        private readonly Dictionary<string, Inventory> characters = new Dictionary<string, Inventory>();
         private bool useThisFrame;
         private bool closed;
 
@@ -327,7 +328,10 @@ namespace Host
             Frame();
         }
 
-        /// <summary>The local player leaves and the character NAME, with its own lasting id, spawns in its place.</summary>
+        /// <summary>
+        /// The local player leaves and the character NAME, with its own lasting id and inventory, spawns
+        /// in its place.
+        /// </summary>
         public void SwitchPlayer(string name)
         {
             Vector3 position = Local.transform.position;
@@ -338,7 +342,7 @@ namespace Host
             Frame();
         }
 
-        private static void SpawnPlayer(string name, Vector3 position)
+        private void SpawnPlayer(string name, Vector3 position)
         {
             Player player = UnityEngine.Object.Instantiate(World.PlayerPrefab, position, Quaternion.identity).GetComponent<Player>();
             player.m_name = name;
@@ -353,7 +357,16 @@ namespace Host
                 player.m_playerID = id & long.MaxValue;
             }
 
-            player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(StoreGui.Coins), StartingCoins);
+            if (characters.TryGetValue(name, out Inventory inventory))
+            {
+                player.m_inventory = inventory;
+            }
+            else
+            {
+                characters[name] = player.m_inventory;
+                player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(StoreGui.Coins), StartingCoins);
+            }
+
             Player.m_localPlayer = player;
             player.OnSpawned();
         }
