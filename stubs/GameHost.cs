@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 using BepInEx;
 using BepInEx.Configuration;
@@ -51,14 +53,29 @@ namespace Host
             Localization.Language = language;
             Paths.GameRootPath = gameFolder;
 
-            string path = Path.GetFullPath(modAssemblyPath ?? Path.Combine(AppContext.BaseDirectory, "GardaDex.dll"));
-            Assembly mod = new AssemblyLoadContext("mod " + Guid.NewGuid()).LoadFromAssemblyPath(path);
             manager = new GameObject("BepInEx_Manager");
-            Chainloader.LoadPlugins(mod, manager);
+            Chainloader.LoadPlugins(LoadMod(modAssemblyPath ?? Path.Combine(AppContext.BaseDirectory, "GardaDex.dll")), manager);
             World.Build();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             SpawnPlayer("Viking", new Vector3(0f, 0f, 0f));
             Frame();
+        }
+
+        /// <summary>
+        /// Loads a fresh copy of the mod's assembly under a module id of its own: Harmony finds patch
+        /// methods again by module id, and two copies sharing one would be confused.
+        /// </summary>
+        private static Assembly LoadMod(string path)
+        {
+            byte[] image = File.ReadAllBytes(path);
+            using (PEReader reader = new PEReader(new MemoryStream(image)))
+            {
+                MetadataReader metadata = reader.GetMetadataReader();
+                byte[] mvid = metadata.GetGuid(metadata.GetModuleDefinition().Mvid).ToByteArray();
+                Guid.NewGuid().ToByteArray().CopyTo(image, image.AsSpan().IndexOf(mvid));
+            }
+
+            return new AssemblyLoadContext("mod " + Guid.NewGuid()).LoadFromStream(new MemoryStream(image));
         }
 
         public List<string> Lines { get; } = new List<string>();
