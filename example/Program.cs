@@ -52,8 +52,9 @@ internal static class Program
             case "wait" when words.Length == 2 && Number(words[1], out number):
                 game.Wait(number);
                 return true;
-            case "key" when words.Length == 2 && Enum.TryParse(words[1], true, out KeyCode key):
-                game.Key(key);
+            case "key" when words.Length == 2 && words[1].Split('+').All(k => Enum.TryParse(k, true, out KeyCode _)):
+                KeyCode[] keys = words[1].Split('+').Select(k => Enum.Parse<KeyCode>(k, true)).ToArray();
+                game.Key(keys[0], keys.Skip(1).ToArray());
                 return true;
             case "pad" when words.Length == 1:
                 game.Pad();

@@ -125,10 +125,13 @@ namespace Host
             }
         }
 
-        public void Key(KeyCode key)
+        /// <summary>Presses a key for one frame while holding the given modifier keys.</summary>
+        public void Key(KeyCode key, params KeyCode[] held)
         {
             Input.Down.Add(key);
+            Input.Held.UnionWith(held);
             Frame();
+            Input.Held.Clear();
         }
 
         /// <summary>Holds the left bumper and presses Use for one frame.</summary>

@@ -66,7 +66,7 @@ namespace GardaDex.Tests
             List<string> store = Run(Game.Use);
             Assert.Contains("[Store]   3. My Kvastur x1 - 1000 coins", store);
 
-            Game.Buy(3);
+            Assert.Contains("[Say] Bog Witch: A fine choice.", Run(() => Game.Buy(3)));
             Assert.Equal(4000, Count("Coins"));
             Assert.Equal(1, Count(Contract));
         }
@@ -247,6 +247,8 @@ namespace GardaDex.Tests
             DropBroom();
             Game.Kill();
             Game.Pickup();
+            Assert.Contains("[HUD] You need 1 MeadEitrMinor, 10 LeatherScraps, 10 FineWood.", Run(() => Game.Craft("GardaDex_Repair")));
+            Assert.Equal(0, Count(Contract));
             Game.Give("MeadEitrMinor", 1);
             Game.Give("LeatherScraps", 10);
             Game.Give("FineWood", 10);
