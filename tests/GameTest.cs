@@ -35,6 +35,15 @@ namespace GardaDex.Tests
             Game = new GameHost(Folder, language);
         }
 
+        /// <summary>Quits, edits a setting in a plug-in's .cfg file by hand, and starts again.</summary>
+        protected void EditConfigAndRestart(string plugin, string setting, string edited)
+        {
+            string file = Path.Combine(Folder, "BepInEx", "config", plugin + ".cfg");
+            Game.Quit();
+            File.WriteAllText(file, File.ReadAllText(file).Replace(setting, edited));
+            Restart();
+        }
+
         public void Dispose()
         {
             Game.Dispose();

@@ -220,11 +220,7 @@ namespace GardaDex.Tests
         [Fact]
         public void AnEditedPriceTableIsUsedAfterARestart()
         {
-            string table = Path.Combine(Folder, "BepInEx", "config", "com.brinolix.my.kvastur.bogwitchprices.cfg");
-            Game.Quit();
-            File.WriteAllText(table, File.ReadAllText(table).Replace("SapPrice = 30", "SapPrice = 7"));
-
-            Restart();
+            EditConfigAndRestart("com.brinolix.my.kvastur.bogwitchprices", "SapPrice = 30", "SapPrice = 7");
             DropBroom();
             PressF4(3);
             Assert.Contains("[Store]   1. Sap x1 - 7 coins", Run(Game.Use));

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -53,10 +52,7 @@ namespace GardaDex.Tests
         [Fact]
         public void ShopPricesComeFromTheShopsOwnTableElseTheSourceAndNeverGoBelowZero()
         {
-            string table = Path.Combine(Folder, "BepInEx", "config", "com.brinolix.my.kvastur.kvasturprices.cfg");
-            Game.Quit();
-            File.WriteAllText(table, File.ReadAllText(table).Replace("SapPrice = 1", "SapPrice = -5"));
-            Restart();
+            EditConfigAndRestart("com.brinolix.my.kvastur.kvasturprices", "SapPrice = 1\n", "SapPrice = -5\n");
             DropBroom();
 
             PressF4(3);
