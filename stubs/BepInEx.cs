@@ -42,12 +42,9 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
             this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
 
         public string DependencyGUID { get; }
-
-        public DependencyFlags Flags { get; }
     }
 
     /// <summary>The plug-in's Config is its own file, BepInEx/config/GUID.cfg, ready before Awake.</summary>

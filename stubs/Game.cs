@@ -28,7 +28,6 @@ public static class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2
     }
 }
@@ -121,8 +120,6 @@ public class ZNet : MonoBehaviour
 
 public struct ZDOID
 {
-    public long UserID;
-    public uint ID;
 }
 
 public class ZDO
@@ -339,9 +336,7 @@ public class ItemDrop : MonoBehaviour
 
         public enum ItemType
         {
-            None,
             Material,
-            Consumable,
             Trophy,
             Misc
         }
@@ -471,8 +466,7 @@ public class Character : MonoBehaviour
     {
         Players,
         AnimalsVeg,
-        ForestMonsters,
-        Boss
+        ForestMonsters
     }
 
     public string m_name = string.Empty;
@@ -710,7 +704,6 @@ public class Trader : MonoBehaviour, Interactable
     [Serializable]
     public class TraderUseItem
     {
-        public ItemDrop m_prefab;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

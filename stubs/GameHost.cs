@@ -20,7 +20,6 @@ namespace Host
 {
     public sealed class GameHost : IDisposable
     {
-        public const float FrameSeconds = Engine.FrameSeconds;
         private const int StartingCoins = 5000;
         private readonly Action<string> output;
         private readonly GameObject manager;
@@ -32,7 +31,7 @@ namespace Host
         /// Starts the game in gameFolder (BepInEx/config lives there). Each start loads the mod's
         /// assembly afresh, as a new game process would.
         /// </summary>
-        public GameHost(string gameFolder, string language = "English", Action<string> output = null, string modAssemblyPath = null)
+        public GameHost(string gameFolder, string language = "English", Action<string> output = null)
         {
             this.output = output ?? (text => { });
             Engine.Reset();
@@ -54,7 +53,7 @@ namespace Host
             Paths.GameRootPath = gameFolder;
 
             manager = new GameObject("BepInEx_Manager");
-            Chainloader.LoadPlugins(LoadMod(modAssemblyPath ?? Path.Combine(AppContext.BaseDirectory, "GardaDex.dll")), manager);
+            Chainloader.LoadPlugins(LoadMod(Path.Combine(AppContext.BaseDirectory, "GardaDex.dll")), manager);
             World.Build();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             SpawnPlayer("Viking", new Vector3(0f, 0f, 0f));
@@ -119,7 +118,7 @@ namespace Host
 
         public void Wait(float seconds)
         {
-            for (int i = 0; i < Math.Ceiling(seconds / FrameSeconds); i++)
+            for (int i = 0; i < Math.Ceiling(seconds / Engine.FrameSeconds); i++)
             {
                 Frame();
             }
