@@ -337,7 +337,10 @@ namespace UnityEngine
 
         public static float unscaledTime { get; internal set; }
 
-        public static float deltaTime { get; internal set; } = Engine.FrameSeconds;
+        public static float deltaTime
+        {
+            get { return Engine.FrameSeconds; }
+        }
 
         public static int frameCount { get; internal set; }
     }
