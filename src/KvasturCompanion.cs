@@ -334,6 +334,14 @@ namespace GardaDex
                 this.monsterAI.SetFollowTarget((GameObject)null);
             }
 
+            // Home is read again from the ZDO, because a previous network owner may have saved a
+            // new one after Awake; an unset axis keeps the current home.
+            ZDO zdo = this.nview.GetZDO();
+            this.homePosition = new Vector3(
+                zdo.GetFloat(HOME_X_KEY, this.homePosition.x),
+                zdo.GetFloat(HOME_Y_KEY, this.homePosition.y),
+                zdo.GetFloat(HOME_Z_KEY, this.homePosition.z));
+
             // Beyond ReturnDistance the companion walks straight home; within it, it wanders
             // around home inside PatrolRadius.
             if (Vector3.Distance(this.transform.position, this.homePosition) > Plugin.ReturnDistance.Value)
@@ -445,8 +453,7 @@ namespace GardaDex
         }
 
         /// <summary>
-        /// Stores the current position as the new home in both the ZDO and the local field, so
-        /// patrol uses it without reloading.
+        /// Stores the current position as the new home in both the ZDO and the local field.
         /// </summary>
         public void StayHere()
         {

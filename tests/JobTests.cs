@@ -160,6 +160,12 @@ namespace GardaDex.Tests
                 Assert.InRange(Distance(Broom, home), 0f, 4f);
             }
 
+            // A home saved by another client, as its StayHere does, is the one the broom returns to.
+            Vector3 moved = new Vector3(-30f, 0f, 1f);
+            Broom.GetComponent<ZNetView>().GetZDO().Set("GardaDex_HomeX", moved.x);
+            Game.Wait(10f);
+            Assert.InRange(Distance(Broom, moved), 0f, 4f);
+
             Game.Goto(Broom.transform.position.x, Broom.transform.position.z);
             PressF4(3);
             Game.Use();
