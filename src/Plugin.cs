@@ -653,10 +653,12 @@ namespace GardaDex
 
             processed = true;
 
-            // Only the server spawns the broom, so each dropped contract produces at most one
-            // broom in a networked session. The owner is taken from the server's local player, so
-            // this path does nothing when there is no local player.
-            if (ZNet.instance == null || !ZNet.instance.IsServer())
+            // Only the network owner of the dropped contract, the client that dropped it, spawns
+            // the broom, so each dropped contract produces at most one broom in a networked
+            // session. The owner is taken from that client's local player, so this path does
+            // nothing when there is no local player.
+            ZNetView contractView = GetComponent<ZNetView>();
+            if (contractView == null || !contractView.IsValid() || !contractView.IsOwner())
             {
                 return;
             }

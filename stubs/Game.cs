@@ -102,22 +102,6 @@ public static class Localization
     }
 }
 
-public class ZNet : MonoBehaviour
-{
-    public static ZNet instance;
-
-    private void Awake()
-    {
-        instance = this;
-    }
-
-    /// <summary>This single-player host is the server.</summary>
-    public bool IsServer()
-    {
-        return true;
-    }
-}
-
 public struct ZDOID
 {
 }

@@ -36,7 +36,6 @@ namespace Host
             this.output = output ?? (text => { });
             Engine.Reset();
             Engine.Output = Show;
-            ZNet.instance = null;
             ZNetScene.instance = null;
             ObjectDB.instance = null;
             StoreGui.instance = null;

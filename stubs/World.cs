@@ -37,7 +37,6 @@ namespace Host
         internal static void Build()
         {
             GameObject main = new GameObject("_GameMain");
-            main.AddComponent<ZNet>();
             ZNetScene scene = main.AddComponent<ZNetScene>();
             ObjectDB db = main.AddComponent<ObjectDB>();
             main.AddComponent<StoreGui>();
@@ -84,6 +83,7 @@ namespace Host
         private static GameObject Item(string name, string displayName, int maxStack, ItemDrop.ItemData.ItemType type)
         {
             GameObject prefab = new GameObject(name, false);
+            prefab.AddComponent<ZNetView>();
             ItemDrop.ItemData data = prefab.AddComponent<ItemDrop>().m_itemData;
             data.m_shared.m_name = displayName;
             data.m_shared.m_description = displayName + ".";
