@@ -516,8 +516,10 @@ namespace GardaDex
                 // Build a detached Trader component holder so original prefab component is not touched.
                 var holder = new GameObject(prefabName);
                 // HideAndDontSave keeps the holder out of the hierarchy and out of saves. It must
-                // be destroyed by hand, which is why it is tracked below.
+                // be destroyed by hand, which is why it is tracked at once, before Start can throw.
                 holder.hideFlags = HideFlags.HideAndDontSave;
+                // Track so probes can be destroyed after a one-shot trade list refresh.
+                temporaryTraderProbeObjects.Add(holder);
                 // Deactivated before AddComponent, so Unity does not run Awake on the new Trader.
                 holder.SetActive(false);
                 var target = holder.AddComponent<Trader>();
@@ -534,9 +536,6 @@ namespace GardaDex
                 // BogWitchTraderPatch also runs here when the holder is named "BogWitch", so the
                 // probe list can gain the contract.
                 start?.Invoke(target, null);
-
-                // Track so probes can be destroyed after a one-shot trade list refresh.
-                temporaryTraderProbeObjects.Add(holder);
 
                 return target;
             }
