@@ -59,9 +59,9 @@ namespace GardaDex
             Logger.LogInfo(
                 $"[Kvastur NET-DIAG] Awake: GO='{this.gameObject.name}', " +
                 $"active={this.gameObject.activeInHierarchy}, " +
-                $"ZNetView={(this.nview != (Object)null ? "OK" : "NULL")}, " +
-                $"valid={this.nview != (Object)null && this.nview.IsValid()}, " +
-                $"ZDO={(this.nview != (Object)null && this.nview.GetZDO() != null ? "OK" : "NULL")}");
+                $"ZNetView={(this.nview != null ? "OK" : "NULL")}, " +
+                $"valid={this.nview != null && this.nview.IsValid()}, " +
+                $"ZDO={(this.nview != null && this.nview.GetZDO() != null ? "OK" : "NULL")}");
 
             this.nextNetworkDiagnostic = Time.unscaledTime + 1f;
         }
@@ -96,16 +96,16 @@ namespace GardaDex
                 else
                 {
                     this.StopKvasturMovement();
-                    if ((Object)this.monsterAI != (Object)null)
+                    if (this.monsterAI != null)
                     {
-                        this.monsterAI.SetFollowTarget((GameObject)null);
+                        this.monsterAI.SetFollowTarget(null);
                     }
 
                     return;
                 }
             }
 
-            if ((Object)this.nview == (Object)null || !this.nview.IsValid())
+            if (this.nview == null || !this.nview.IsValid())
             {
                 return;
             }
@@ -139,7 +139,7 @@ namespace GardaDex
             this.homePosition = home;
             this.initialized = true;
 
-            if ((Object)this.nview != (Object)null && this.nview.IsValid() && this.nview.IsOwner())
+            if (this.nview != null && this.nview.IsValid() && this.nview.IsOwner())
             {
                 ZDO zdo = this.nview.GetZDO();
                 zdo.Set(OWNER_KEY, ownerID);
@@ -148,14 +148,14 @@ namespace GardaDex
                 zdo.Set(FOLLOW_KEY, false);
             }
 
-            if ((Object)this.baseAI != (Object)null)
+            if (this.baseAI != null)
             {
                 this.baseAI.m_randomMoveRange = Plugin.PatrolRadius.Value;
                 // Set locally on every call, because these AI fields are not stored in the ZDO.
                 this.baseAI.m_randomMoveInterval = 20f;
             }
 
-            if ((Object)this.humanoid != (Object)null)
+            if (this.humanoid != null)
             {
                 this.humanoid.m_faction = Character.Faction.Players;
             }
@@ -166,8 +166,8 @@ namespace GardaDex
             try
             {
                 ZNetScene scene = ZNetScene.instance;
-                bool hasScene = (Object)scene != (Object)null;
-                bool hasView = (Object)this.nview != (Object)null;
+                bool hasScene = scene != null;
+                bool hasView = this.nview != null;
                 bool valid = hasView && this.nview.IsValid();
                 ZDO zdo = valid ? this.nview.GetZDO() : null;
                 bool hasZDO = zdo != null;
@@ -187,13 +187,13 @@ namespace GardaDex
                     mapContains = instances.ContainsKey(zdo);
                     if (instances.TryGetValue(zdo, out ZNetView mapped))
                     {
-                        mappedToThisView = (Object)mapped == (Object)this.nview;
+                        mappedToThisView = mapped == this.nview;
                     }
 
                     try
                     {
                         GameObject prefab = scene.GetPrefab(zdo.GetPrefab());
-                        prefabName = (Object)prefab != (Object)null ? prefab.name : $"(hash:{zdo.GetPrefab()})";
+                        prefabName = prefab != null ? prefab.name : $"(hash:{zdo.GetPrefab()})";
                     }
                     catch
                     {
@@ -203,8 +203,8 @@ namespace GardaDex
 
                 Logger.LogInfo(
                     $"[Kvastur NET-DIAG] {reason}: " +
-                    $"GO='{(this.gameObject != (Object)null ? this.gameObject.name : "<null>")}', " +
-                    $"GOActive={(this.gameObject != (Object)null && this.gameObject.activeInHierarchy)}, " +
+                    $"GO='{(this.gameObject != null ? this.gameObject.name : "<null>")}', " +
+                    $"GOActive={(this.gameObject != null && this.gameObject.activeInHierarchy)}, " +
                     $"ZNetScene={hasScene}, ZNetView={hasView}, Valid={valid}, ZDO={hasZDO}, " +
                     $"instancesField={(ZNetSceneInstancesField != null ? "OK" : "MISSING")}, " +
                     $"instancesRead={(instances != null ? "OK" : "FAILED")}, " +
@@ -239,7 +239,7 @@ namespace GardaDex
         /// </summary>
         private void LoadState()
         {
-            if ((Object)this.nview == (Object)null || !this.nview.IsValid())
+            if (this.nview == null || !this.nview.IsValid())
             {
                 this.homePosition = this.transform.position;
                 return;
@@ -264,7 +264,7 @@ namespace GardaDex
         /// </summary>
         private void StopKvasturMovement()
         {
-            if ((Object)this.baseAI == (Object)null)
+            if (this.baseAI == null)
             {
                 return;
             }
@@ -290,7 +290,7 @@ namespace GardaDex
 
         private void UpdateAI()
         {
-            if ((Object)this.baseAI == (Object)null)
+            if (this.baseAI == null)
             {
                 return;
             }
@@ -311,7 +311,7 @@ namespace GardaDex
         private void UpdateFollow()
         {
             Player owner = this.FindOwner();
-            if ((Object)owner == (Object)null || (Object)this.monsterAI == (Object)null)
+            if (owner == null || this.monsterAI == null)
             {
                 return;
             }
@@ -324,14 +324,14 @@ namespace GardaDex
 
         private void UpdatePatrol()
         {
-            if ((Object)this.baseAI != (Object)null)
+            if (this.baseAI != null)
             {
                 this.baseAI.m_randomMoveRange = Plugin.PatrolRadius.Value;
             }
 
-            if ((Object)this.monsterAI != (Object)null)
+            if (this.monsterAI != null)
             {
-                this.monsterAI.SetFollowTarget((GameObject)null);
+                this.monsterAI.SetFollowTarget(null);
             }
 
             // Home is read again from the ZDO, because a previous network owner may have saved a
@@ -367,7 +367,7 @@ namespace GardaDex
 
         private void MoveToHome()
         {
-            if (MoveToMethod == null || (Object)this.baseAI == (Object)null)
+            if (MoveToMethod == null || this.baseAI == null)
             {
                 return;
             }
@@ -391,7 +391,7 @@ namespace GardaDex
         /// </summary>
         public long GetOwnerID()
         {
-            if ((Object)this.nview == (Object)null || !this.nview.IsValid())
+            if (this.nview == null || !this.nview.IsValid())
             {
                 return 0L;
             }
@@ -407,7 +407,7 @@ namespace GardaDex
 
         public bool IsOwner(Player player)
         {
-            if ((Object)player == (Object)null)
+            if (player == null)
             {
                 return false;
             }
@@ -418,7 +418,7 @@ namespace GardaDex
 
         public bool IsFollowing()
         {
-            if ((Object)this.nview == (Object)null || !this.nview.IsValid())
+            if (this.nview == null || !this.nview.IsValid())
             {
                 return false;
             }
@@ -436,15 +436,15 @@ namespace GardaDex
         {
             this.StopKvasturMovement();
 
-            if ((Object)this.monsterAI != (Object)null)
+            if (this.monsterAI != null)
             {
-                this.monsterAI.SetFollowTarget((GameObject)null);
+                this.monsterAI.SetFollowTarget(null);
             }
         }
 
         public void Follow()
         {
-            if ((Object)this.nview == (Object)null || !this.nview.IsValid() || !this.nview.IsOwner())
+            if (this.nview == null || !this.nview.IsValid() || !this.nview.IsOwner())
             {
                 return;
             }
@@ -457,7 +457,7 @@ namespace GardaDex
         /// </summary>
         public void StayHere()
         {
-            if ((Object)this.nview == (Object)null || !this.nview.IsValid() || !this.nview.IsOwner())
+            if (this.nview == null || !this.nview.IsValid() || !this.nview.IsOwner())
             {
                 return;
             }
@@ -467,15 +467,15 @@ namespace GardaDex
             this.SaveHome(currentPosition);
             this.homePosition = currentPosition;
 
-            if ((Object)this.monsterAI != (Object)null)
+            if (this.monsterAI != null)
             {
-                this.monsterAI.SetFollowTarget((GameObject)null);
+                this.monsterAI.SetFollowTarget(null);
             }
         }
 
         private void SaveHome(Vector3 position)
         {
-            if ((Object)this.nview == (Object)null || !this.nview.IsValid() || !this.nview.IsOwner())
+            if (this.nview == null || !this.nview.IsValid() || !this.nview.IsOwner())
             {
                 return;
             }
@@ -496,9 +496,9 @@ namespace GardaDex
             this.trading = true;
             this.StopKvasturMovement();
 
-            if ((Object)this.monsterAI != (Object)null)
+            if (this.monsterAI != null)
             {
-                this.monsterAI.SetFollowTarget((GameObject)null);
+                this.monsterAI.SetFollowTarget(null);
             }
         }
 
@@ -528,7 +528,7 @@ namespace GardaDex
             // returns null once the ID is 0.
             Player owner = this.FindOwner();
 
-            if ((Object)this.nview != (Object)null && this.nview.IsValid() && this.nview.IsOwner())
+            if (this.nview != null && this.nview.IsValid() && this.nview.IsOwner())
             {
                 ZDO zdo = this.nview.GetZDO();
                 if (zdo != null)
@@ -540,7 +540,7 @@ namespace GardaDex
             }
 
             // The death message is shown only on the owner's own client.
-            if ((Object)owner != (Object)null && (Object)owner == (Object)Player.m_localPlayer)
+            if (owner != null && owner == Player.m_localPlayer)
             {
                 owner.Message(MessageHud.MessageType.Center, "$GardaDex_Death");
             }
@@ -555,7 +555,7 @@ namespace GardaDex
         public void Retrieve()
         {
             Player player = Player.m_localPlayer;
-            if ((Object)player == (Object)null)
+            if (player == null)
             {
                 return;
             }
@@ -568,19 +568,19 @@ namespace GardaDex
                 return;
             }
 
-            if ((Object)this.nview == (Object)null || !this.nview.IsValid() || !this.nview.IsOwner())
+            if (this.nview == null || !this.nview.IsValid() || !this.nview.IsOwner())
             {
                 return;
             }
 
             // Falls back to Jotunn's registry when ObjectDB does not list the contract prefab.
             GameObject contract = ObjectDB.instance.GetItemPrefab("GardaDexContract");
-            if ((Object)contract == (Object)null)
+            if (contract == null)
             {
                 contract = Jotunn.Managers.PrefabManager.Instance.GetPrefab("GardaDexContract");
             }
 
-            if ((Object)contract == (Object)null)
+            if (contract == null)
             {
                 Logger.LogError("Kvastur contract prefab not found.");
                 return;
@@ -612,7 +612,7 @@ namespace GardaDex
 
             foreach (Player current in Player.GetAllPlayers())
             {
-                if ((Object)current != (Object)null && current.GetPlayerID() == ownerID)
+                if (current != null && current.GetPlayerID() == ownerID)
                 {
                     return current;
                 }
@@ -629,7 +629,7 @@ namespace GardaDex
         {
             foreach (KvasturCompanion current in Object.FindObjectsOfType<KvasturCompanion>())
             {
-                if ((Object)current != (Object)null && current.GetOwnerID() == ownerID)
+                if (current != null && current.GetOwnerID() == ownerID)
                 {
                     return current;
                 }
@@ -690,7 +690,7 @@ namespace GardaDex
                     }
 
                     GameObject prefab = prefabField.GetValue(effectPrefab) as GameObject;
-                    if ((Object)prefab == (Object)null)
+                    if (prefab == null)
                     {
                         continue;
                     }
@@ -698,7 +698,7 @@ namespace GardaDex
                     AudioSource[] audioSources = prefab.GetComponentsInChildren<AudioSource>(true);
                     foreach (AudioSource source in audioSources)
                     {
-                        if ((Object)source == (Object)null)
+                        if (source == null)
                         {
                             continue;
                         }
@@ -735,7 +735,7 @@ namespace GardaDex
                 {
                     foreach ((AudioSource source, bool enabled, bool mute, float volume) in savedAudio)
                     {
-                        if ((Object)source == (Object)null)
+                        if (source == null)
                         {
                             continue;
                         }
@@ -759,17 +759,17 @@ namespace GardaDex
         private static void Initialize()
         {
             GameObject boarPrefab = null;
-            if ((Object)ZNetScene.instance != (Object)null)
+            if (ZNetScene.instance != null)
             {
                 boarPrefab = ZNetScene.instance.GetPrefab("Boar");
             }
 
-            if ((Object)boarPrefab == (Object)null)
+            if (boarPrefab == null)
             {
                 boarPrefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab("Boar");
             }
 
-            if ((Object)boarPrefab == (Object)null)
+            if (boarPrefab == null)
             {
                 return;
             }
@@ -777,7 +777,7 @@ namespace GardaDex
             // The component is looked up by type name and accessed through reflection rather than
             // a typed reference.
             Component tameable = boarPrefab.GetComponent("Tameable");
-            if ((Object)tameable == (Object)null)
+            if (tameable == null)
             {
                 return;
             }
@@ -825,13 +825,13 @@ namespace GardaDex
         [HarmonyPrefix]
         private static void Prefix(Character __instance)
         {
-            if ((Object)__instance == (Object)null)
+            if (__instance == null)
             {
                 return;
             }
 
             KvasturCompanion companion = __instance.GetComponent<KvasturCompanion>();
-            if ((Object)companion == (Object)null)
+            if (companion == null)
             {
                 return;
             }
@@ -850,12 +850,12 @@ namespace GardaDex
         [HarmonyPrefix]
         private static bool Prefix(Character __instance)
         {
-            if ((Object)__instance == (Object)null)
+            if (__instance == null)
             {
                 return true;
             }
 
-            return (Object)__instance.GetComponent<KvasturCompanion>() == (Object)null;
+            return __instance.GetComponent<KvasturCompanion>() == null;
         }
     }
 
@@ -868,12 +868,12 @@ namespace GardaDex
         [HarmonyPrefix]
         private static bool Prefix(Trader __instance)
         {
-            if ((Object)__instance == (Object)null)
+            if (__instance == null)
             {
                 return true;
             }
 
-            return (Object)__instance.GetComponent<KvasturCompanion>() == (Object)null;
+            return __instance.GetComponent<KvasturCompanion>() == null;
         }
     }
     [HarmonyPatch(typeof(Trader), "Say", new System.Type[] { typeof(System.Collections.Generic.List<string>), typeof(string) })]
@@ -882,12 +882,12 @@ namespace GardaDex
         [HarmonyPrefix]
         private static bool Prefix(Trader __instance)
         {
-            if ((Object)__instance == (Object)null)
+            if (__instance == null)
             {
                 return true;
             }
 
-            return (Object)__instance.GetComponent<KvasturCompanion>() == (Object)null;
+            return __instance.GetComponent<KvasturCompanion>() == null;
         }
     }
 
@@ -900,19 +900,19 @@ namespace GardaDex
         [HarmonyPostfix]
         private static void Postfix(Trader __instance, Trader.TradeItem item)
         {
-            if ((Object)__instance == (Object)null || item == null || (Object)item.m_prefab == (Object)null)
+            if (__instance == null || item == null || item.m_prefab == null)
             {
                 return;
             }
 
-            if ((Object)__instance.GetComponent<KvasturCompanion>() == (Object)null)
+            if (__instance.GetComponent<KvasturCompanion>() == null)
             {
                 return;
             }
 
             // The feedback component is added lazily on the first purchase and reused afterwards.
             KvasturPurchaseFeedback feedback = __instance.GetComponent<KvasturPurchaseFeedback>();
-            if ((Object)feedback == (Object)null)
+            if (feedback == null)
             {
                 feedback = __instance.gameObject.AddComponent<KvasturPurchaseFeedback>();
             }
@@ -945,7 +945,7 @@ namespace GardaDex
             // every frame.
             this.queued = false;
             KvasturCompanion companion = this.GetComponent<KvasturCompanion>();
-            if ((Object)companion == (Object)null)
+            if (companion == null)
             {
                 return;
             }
@@ -966,7 +966,7 @@ namespace GardaDex
         [HarmonyPrefix]
         private static bool Prefix(Humanoid user)
         {
-            if ((Object)user == (Object)null || (Object)user != (Object)Player.m_localPlayer)
+            if (user == null || user != Player.m_localPlayer)
             {
                 return true;
             }
