@@ -23,17 +23,17 @@ namespace GardaDex
             }
 
             string traderName = (__instance.gameObject.name ?? "").Replace("(Clone)", "").Trim();
-            if (!string.Equals(traderName, "BogWitch", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(traderName, Plugin.BOGWITCH_PREFAB, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
 
             // Prefer the game's ObjectDB item lookup first. At Bog Witch Start time,
             // PrefabManager registration can be fine, but ObjectDB is what trading uses.
-            GameObject prefab = ObjectDB.instance.GetItemPrefab("GardaDexContract");
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(Plugin.CONTRACT_PREFAB);
             if (prefab == null)
             {
-                prefab = PrefabManager.Instance.GetPrefab("GardaDexContract");
+                prefab = PrefabManager.Instance.GetPrefab(Plugin.CONTRACT_PREFAB);
             }
 
             if (prefab == null)
@@ -53,8 +53,8 @@ namespace GardaDex
             {
                 // This writes into the prefab's shared item data, so the name and description
                 // change wherever that data is read.
-                itemDrop.m_itemData.m_shared.m_name = "$GardaDex_Name";
-                itemDrop.m_itemData.m_shared.m_description = "$GardaDex_Desc";
+                itemDrop.m_itemData.m_shared.m_name = Plugin.CONTRACT_NAME;
+                itemDrop.m_itemData.m_shared.m_description = Plugin.CONTRACT_DESC;
             }
 
             // Avoid duplicates.

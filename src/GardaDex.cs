@@ -108,12 +108,12 @@ namespace GardaDex
                         if (CurrentModes.Count == 0) return;
                         // Anything not matched earlier falls through to the Kvastur key, so a new
                         // ShopMode value also needs its own branch here.
-                        string key = CurrentModes[SelectedIndex] == ShopMode.Follow ? "$GardaDex_CommandFollow"
-                                : CurrentModes[SelectedIndex] == ShopMode.Retrieve ? "$GardaDex_CommandRetrieve"
-                                : CurrentModes[SelectedIndex] == ShopMode.BlackForest ? "$GardaDex_CommandForest"
-                                : CurrentModes[SelectedIndex] == ShopMode.Meadows ? "$GardaDex_CommandMeadows"
-                                : CurrentModes[SelectedIndex] == ShopMode.Swamp ? "$GardaDex_CommandSwamp"
-                                : "$GardaDex_CommandKvastur";
+                        string key = CurrentModes[SelectedIndex] == ShopMode.Follow ? Plugin.COMMAND_FOLLOW
+                                : CurrentModes[SelectedIndex] == ShopMode.Retrieve ? Plugin.COMMAND_RETRIEVE
+                                : CurrentModes[SelectedIndex] == ShopMode.BlackForest ? Plugin.COMMAND_FOREST
+                                : CurrentModes[SelectedIndex] == ShopMode.Meadows ? Plugin.COMMAND_MEADOWS
+                                : CurrentModes[SelectedIndex] == ShopMode.Swamp ? Plugin.COMMAND_SWAMP
+                                : Plugin.COMMAND_KVASTUR;
                         string message = key;
                         // If translation fails, the raw token is shown instead, so the hotkey
                         // still gives visible feedback.
@@ -336,7 +336,7 @@ namespace GardaDex
                                 
                                 // Name compared after removing "(Clone)" and trimming, ignoring
                                 // case, so clone instances match too.
-                                if (selectedItem.m_prefab.gameObject.name.Replace("(Clone)", "").Trim().Equals("GardaDexContract", StringComparison.OrdinalIgnoreCase))
+                                if (selectedItem.m_prefab.gameObject.name.Replace("(Clone)", "").Trim().Equals(Plugin.CONTRACT_PREFAB, StringComparison.OrdinalIgnoreCase))
                                 {
                                         var itemData = selectedItem.m_prefab.m_itemData;
                                         if (itemData != null && itemData.m_shared != null)
@@ -344,8 +344,8 @@ namespace GardaDex
                                                 // This changes the prefab's shared item data, not
                                                 // one item, so every item from this prefab gets
                                                 // these localization tokens.
-                                                itemData.m_shared.m_name = "$GardaDex_Name";
-                                                itemData.m_shared.m_description = "$GardaDex_Desc";
+                                                itemData.m_shared.m_name = Plugin.CONTRACT_NAME;
+                                                itemData.m_shared.m_description = Plugin.CONTRACT_DESC;
                                                 itemData.m_dropPrefab = selectedItem.m_prefab.gameObject;
                                         }
                                 }

@@ -542,7 +542,7 @@ namespace GardaDex
             // The death message is shown only on the owner's own client.
             if (owner != null && owner == Player.m_localPlayer)
             {
-                owner.Message(MessageHud.MessageType.Center, "$GardaDex_Death");
+                owner.Message(MessageHud.MessageType.Center, Plugin.DEATH_TEXT);
             }
 
             Logger.LogInfo("Kvastur companion died; magical ownership cleared.");
@@ -564,7 +564,7 @@ namespace GardaDex
             // instead of being ignored silently.
             if (!this.IsOwner(player))
             {
-                player.Message(MessageHud.MessageType.Center, "$GardaDex_NotOwner");
+                player.Message(MessageHud.MessageType.Center, Plugin.NOT_OWNER);
                 return;
             }
 
@@ -574,10 +574,10 @@ namespace GardaDex
             }
 
             // Falls back to Jotunn's registry when ObjectDB does not list the contract prefab.
-            GameObject contract = ObjectDB.instance.GetItemPrefab("GardaDexContract");
+            GameObject contract = ObjectDB.instance.GetItemPrefab(Plugin.CONTRACT_PREFAB);
             if (contract == null)
             {
-                contract = Jotunn.Managers.PrefabManager.Instance.GetPrefab("GardaDexContract");
+                contract = Jotunn.Managers.PrefabManager.Instance.GetPrefab(Plugin.CONTRACT_PREFAB);
             }
 
             if (contract == null)
@@ -594,11 +594,11 @@ namespace GardaDex
 
             if (!inventory.AddItem(contract, 1))
             {
-                player.Message(MessageHud.MessageType.Center, "$GardaDex_InventoryFull");
+                player.Message(MessageHud.MessageType.Center, Plugin.INVENTORY_FULL);
                 return;
             }
 
-            player.Message(MessageHud.MessageType.Center, "$GardaDex_Retrieved");
+            player.Message(MessageHud.MessageType.Center, Plugin.RETRIEVED_TEXT);
             ZNetScene.instance.Destroy(this.gameObject);
         }
 

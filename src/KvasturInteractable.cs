@@ -64,7 +64,7 @@ namespace GardaDex
                 return;
             }
 
-            trader.m_name = "$GardaDex_Name";
+            trader.m_name = Plugin.CONTRACT_NAME;
             trader.m_standRange = 3.5f;
             trader.m_greetRange = 7f;
             trader.m_byeRange = 8f;
@@ -89,14 +89,14 @@ namespace GardaDex
 
         public string GetHoverText()
         {
-            return Jotunn.Managers.LocalizationManager.Instance.GetLocalization().TryTranslate("$GardaDex_Name") +
+            return Jotunn.Managers.LocalizationManager.Instance.GetLocalization().TryTranslate(Plugin.CONTRACT_NAME) +
                    "\n[<color=yellow><b>$KEY_Use</b></color>] " +
-                   Jotunn.Managers.LocalizationManager.Instance.GetLocalization().TryTranslate("$GardaDex_Trade");
+                   Jotunn.Managers.LocalizationManager.Instance.GetLocalization().TryTranslate(Plugin.TRADE_TEXT);
         }
 
         public string GetHoverName()
         {
-            return Jotunn.Managers.LocalizationManager.Instance.GetLocalization().TryTranslate("$GardaDex_Name");
+            return Jotunn.Managers.LocalizationManager.Instance.GetLocalization().TryTranslate(Plugin.CONTRACT_NAME);
         }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace GardaDex
 
             if (!companion.IsOwner(player))
             {
-                player.Message(MessageHud.MessageType.Center, "$GardaDex_NotOwner");
+                player.Message(MessageHud.MessageType.Center, Plugin.NOT_OWNER);
                 return true;
             }
 
@@ -210,7 +210,7 @@ namespace GardaDex
             companion.Follow();
             if (player != null)
             {
-                player.Message(MessageHud.MessageType.Center, "$GardaDex_FollowOn");
+                player.Message(MessageHud.MessageType.Center, Plugin.FOLLOW_ON);
             }
         }
 
@@ -220,7 +220,7 @@ namespace GardaDex
             companion.StayHere();
             if (player != null)
             {
-                player.Message(MessageHud.MessageType.Center, "$GardaDex_Stay");
+                player.Message(MessageHud.MessageType.Center, Plugin.STAY_TEXT);
             }
         }
 
@@ -256,7 +256,7 @@ namespace GardaDex
                     AddTraderItemsFromSource(trader.m_items, FindTraderPrefab("Hildir"), ShopCategory.Meadows);
                     break;
                 case ShopCategory.Swamp:
-                    AddTraderItemsFromSource(trader.m_items, FindTraderPrefab("BogWitch"), ShopCategory.Swamp);
+                    AddTraderItemsFromSource(trader.m_items, FindTraderPrefab(Plugin.BOGWITCH_PREFAB), ShopCategory.Swamp);
                     // The contract is added after the Bog Witch items. AddPricedShopItem skips it
                     // if her list already holds the same ItemDrop, for example from
                     // BogWitchTraderPatch.
@@ -271,7 +271,7 @@ namespace GardaDex
             // included.
             string sourceName = category == ShopCategory.Meadows
                 ? "Hildir"
-                : category == ShopCategory.BlackForest ? "Haldor" : "BogWitch";
+                : category == ShopCategory.BlackForest ? "Haldor" : Plugin.BOGWITCH_PREFAB;
             Trader liveSource = FindLiveTrader(sourceName);
             // The effect lists are reset to empty on every refresh, so no vanilla trader sound
             // plays from the companion.
@@ -321,7 +321,7 @@ namespace GardaDex
                 }
 
                 // The contract passes this filter only for the Swamp and Kvastur categories.
-                if (string.Equals(sourcePrefabName, "GardaDexContract", StringComparison.OrdinalIgnoreCase)
+                if (string.Equals(sourcePrefabName, Plugin.CONTRACT_PREFAB, StringComparison.OrdinalIgnoreCase)
                     && category != ShopCategory.Swamp
                     && category != ShopCategory.Kvastur)
                 {
@@ -362,7 +362,7 @@ namespace GardaDex
                             ? sourceItem.m_prefab.gameObject.name.Replace("(Clone)", "").Trim()
                             : GetInventoryUpgradeConfigName(sourceItem);
 
-                        if (!string.Equals(sourcePrefabName, "GardaDexContract", StringComparison.OrdinalIgnoreCase)
+                        if (!string.Equals(sourcePrefabName, Plugin.CONTRACT_PREFAB, StringComparison.OrdinalIgnoreCase)
                             || category == ShopCategory.Swamp
                             || category == ShopCategory.Kvastur)
                         {
@@ -690,12 +690,12 @@ namespace GardaDex
             }
 
             GameObject prefab = ObjectDB.instance != null
-                ? ObjectDB.instance.GetItemPrefab("GardaDexContract")
+                ? ObjectDB.instance.GetItemPrefab(Plugin.CONTRACT_PREFAB)
                 : null;
 
             if (prefab == null)
             {
-                prefab = PrefabManager.Instance.GetPrefab("GardaDexContract");
+                prefab = PrefabManager.Instance.GetPrefab(Plugin.CONTRACT_PREFAB);
             }
 
             if (prefab == null)
@@ -970,13 +970,13 @@ namespace GardaDex
             switch (category)
             {
                 case ShopCategory.BlackForest:
-                    return "$GardaDex_CommandForest";
+                    return Plugin.COMMAND_FOREST;
                 case ShopCategory.Meadows:
-                    return "$GardaDex_CommandMeadows";
+                    return Plugin.COMMAND_MEADOWS;
                 case ShopCategory.Swamp:
-                    return "$GardaDex_CommandSwamp";
+                    return Plugin.COMMAND_SWAMP;
                 default:
-                    return "$GardaDex_CommandKvastur";
+                    return Plugin.COMMAND_KVASTUR;
             }
         }
 
@@ -1013,7 +1013,7 @@ namespace GardaDex
                 }
 
                 string name = trader.gameObject.name.Replace("(Clone)", "").Trim();
-                if (string.Equals(name, "BogWitch", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(name, Plugin.BOGWITCH_PREFAB, StringComparison.OrdinalIgnoreCase))
                 {
                     return trader;
                 }
@@ -1023,7 +1023,7 @@ namespace GardaDex
             try
             {
                 GameObject sourcePrefab = ZNetScene.instance != null
-                    ? ZNetScene.instance.GetPrefab("BogWitch")
+                    ? ZNetScene.instance.GetPrefab(Plugin.BOGWITCH_PREFAB)
                     : null;
 
                 if (sourcePrefab != null)
@@ -1042,7 +1042,7 @@ namespace GardaDex
 
             try
             {
-                GameObject registeredPrefab = PrefabManager.Instance.GetPrefab("BogWitch");
+                GameObject registeredPrefab = PrefabManager.Instance.GetPrefab(Plugin.BOGWITCH_PREFAB);
                 Trader registeredTrader = registeredPrefab != null
                     ? registeredPrefab.GetComponent<Trader>()
                     : null;

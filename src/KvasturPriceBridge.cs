@@ -69,8 +69,8 @@ namespace GardaDex
         }
 
         [BepInPlugin("com.brinolix.my.kvastur.haldorprices", "Brinolix's My Kvastur - Haldor Prices", "1.0.0")]
-        [BepInDependency("com.brinolix.my.kvastur", BepInDependency.DependencyFlags.SoftDependency)]
-        [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.SoftDependency)]
+        [BepInDependency(Plugin.PluginGUID, BepInDependency.DependencyFlags.SoftDependency)]
+        [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.SoftDependency)]
         internal sealed class KvasturHaldorPrices : KvasturPricePluginBase
         {
                 /// <summary>
@@ -127,8 +127,8 @@ namespace GardaDex
         }
 
         [BepInPlugin("com.brinolix.my.kvastur.hildirprices", "Brinolix's My Kvastur - Hildir Prices", "1.0.0")]
-        [BepInDependency("com.brinolix.my.kvastur", BepInDependency.DependencyFlags.SoftDependency)]
-        [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.SoftDependency)]
+        [BepInDependency(Plugin.PluginGUID, BepInDependency.DependencyFlags.SoftDependency)]
+        [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.SoftDependency)]
         internal sealed class KvasturHildirPrices : KvasturPricePluginBase
         {
                 private static readonly Dictionary<string, ConfigEntry<int>> Bound = new Dictionary<string, ConfigEntry<int>>(StringComparer.OrdinalIgnoreCase);
@@ -166,8 +166,8 @@ namespace GardaDex
         }
 
         [BepInPlugin("com.brinolix.my.kvastur.bogwitchprices", "Brinolix's My Kvastur - Bog Witch Prices", "1.0.0")]
-        [BepInDependency("com.brinolix.my.kvastur", BepInDependency.DependencyFlags.SoftDependency)]
-        [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.SoftDependency)]
+        [BepInDependency(Plugin.PluginGUID, BepInDependency.DependencyFlags.SoftDependency)]
+        [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.SoftDependency)]
         internal sealed class KvasturBogWitchPrices : KvasturPricePluginBase
         {
                 private static readonly Dictionary<string, ConfigEntry<int>> Bound = new Dictionary<string, ConfigEntry<int>>(StringComparer.OrdinalIgnoreCase);
@@ -179,8 +179,8 @@ namespace GardaDex
 
                 private void BindPrices()
                 {
-                        GameObject traderPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("BogWitch") : null;
-                        if (traderPrefab == null) traderPrefab = PrefabManager.Instance.GetPrefab("BogWitch");
+                        GameObject traderPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Plugin.BOGWITCH_PREFAB) : null;
+                        if (traderPrefab == null) traderPrefab = PrefabManager.Instance.GetPrefab(Plugin.BOGWITCH_PREFAB);
                         Trader trader = traderPrefab != null ? traderPrefab.GetComponent<Trader>() : null;
                         // The Pockets entries below are bound even if the BogWitch prefab is
                         // missing, so they always exist once this has run.
@@ -210,8 +210,8 @@ namespace GardaDex
         }
 
         [BepInPlugin("com.brinolix.my.kvastur.kvasturprices", "Brinolix's My Kvastur - Kvastur Shop Prices", "1.0.0")]
-        [BepInDependency("com.brinolix.my.kvastur", BepInDependency.DependencyFlags.SoftDependency)]
-        [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.SoftDependency)]
+        [BepInDependency(Plugin.PluginGUID, BepInDependency.DependencyFlags.SoftDependency)]
+        [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.SoftDependency)]
         internal sealed class KvasturShopPrices : KvasturPricePluginBase
         {
                 private static readonly Dictionary<string, ConfigEntry<int>> Bound = new Dictionary<string, ConfigEntry<int>>(StringComparer.OrdinalIgnoreCase);

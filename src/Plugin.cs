@@ -674,7 +674,7 @@ namespace GardaDex
             // is left as a spare instead of spawning a second broom.
             if (KvasturCompanion.FindOwned(local.GetPlayerID()) != null)
             {
-                local.Message(MessageHud.MessageType.Center, "$GardaDex_AlreadyOwned");
+                local.Message(MessageHud.MessageType.Center, Plugin.ALREADY_OWNED);
                 Jotunn.Logger.LogInfo("Player already owns a Kvastur; spare contract was left untouched.");
                 return;
             }
