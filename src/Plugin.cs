@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
