@@ -287,11 +287,10 @@ namespace GardaDex
                         if (comp != null)
                         {
                                 comp.EndTrading();
-                                Trader traderComp = trader.GetComponent<Trader>();
                                 // The Trader component is switched off after closing so the
                                 // companion does not act as a vendor until trading is opened
                                 // again.
-                                if (traderComp != null) traderComp.enabled = false;
+                                trader.enabled = false;
                         }
                 }
 

@@ -672,7 +672,7 @@ namespace GardaDex
 
             target.Add(purchase);
             Jotunn.Logger.LogInfo(
-                $"Kvastur: added {(isUpgradeItem ? sourceName : sourceName)} from {category} shop. " +
+                $"Kvastur: added {sourceName} from {category} shop. " +
                 $"prefab={(sourceItem.m_prefab != null ? sourceItem.m_prefab.gameObject.name : "<special>")}, " +
                 $"buyKey={sourceItem.m_buyKey}, incrementKey={sourceItem.m_incrementKey}, incrementAmount={sourceItem.m_incrementAmount}, " +
                 $"price={configuredPrice}.");
@@ -960,9 +960,7 @@ namespace GardaDex
         /// </summary>
         private int GetShopPrice(ShopCategory category, string prefabName, int defaultPrice)
         {
-            string categoryName = category.ToString();
-
-            return KvasturPriceBridge.GetPrice(categoryName, prefabName, defaultPrice);
+            return KvasturPriceBridge.GetPrice(category.ToString(), prefabName, defaultPrice);
         }
 
         private string GetShopDisplayName(ShopCategory category)
