@@ -494,9 +494,9 @@ namespace GardaDex
             {
                 // The contract is built from the vanilla Kvastur trophy prefab, and its
                 // trophy-specific settings are overridden below so it acts as a plain misc item.
-                var config = new CustomItem(CONTRACT_PREFAB, TROPHY_PREFAB);
+                var customItem = new CustomItem(CONTRACT_PREFAB, TROPHY_PREFAB);
 
-                ItemDrop itemDrop = config.ItemDrop;
+                ItemDrop itemDrop = customItem.ItemDrop;
                 if (itemDrop == null)
                 {
                     Jotunn.Logger.LogError("Kvastur contract ItemDrop could not be created.");
@@ -513,14 +513,14 @@ namespace GardaDex
                 itemDrop.m_itemData.m_shared.m_maxStackSize = 1;
                 // The drop prefab points at this item's own prefab so that dropping it creates an
                 // object carrying KvasturContractDrop.
-                itemDrop.m_itemData.m_dropPrefab = config.ItemPrefab;
+                itemDrop.m_itemData.m_dropPrefab = customItem.ItemPrefab;
 
-                if (config.ItemPrefab.GetComponent<KvasturContractDrop>() == null)
+                if (customItem.ItemPrefab.GetComponent<KvasturContractDrop>() == null)
                 {
-                    config.ItemPrefab.AddComponent<KvasturContractDrop>();
+                    customItem.ItemPrefab.AddComponent<KvasturContractDrop>();
                 }
 
-                bool added = ItemManager.Instance.AddItem(config);
+                bool added = ItemManager.Instance.AddItem(customItem);
                 if (!added)
                 {
                     Jotunn.Logger.LogError("Failed to register Kvastur contract.");
@@ -542,9 +542,9 @@ namespace GardaDex
         {
             try
             {
-                var config = new CustomItem(BROKEN_BROOM_PREFAB, TROPHY_PREFAB);
+                var customItem = new CustomItem(BROKEN_BROOM_PREFAB, TROPHY_PREFAB);
 
-                ItemDrop itemDrop = config.ItemDrop;
+                ItemDrop itemDrop = customItem.ItemDrop;
                 if (itemDrop == null)
                 {
                     Jotunn.Logger.LogError("Broken broom ItemDrop could not be created.");
@@ -559,9 +559,9 @@ namespace GardaDex
                 // Broken brooms stack up to 20, unlike contracts, because they only serve as
                 // crafting material.
                 itemDrop.m_itemData.m_shared.m_maxStackSize = 20;
-                itemDrop.m_itemData.m_dropPrefab = config.ItemPrefab;
+                itemDrop.m_itemData.m_dropPrefab = customItem.ItemPrefab;
 
-                bool added = ItemManager.Instance.AddItem(config);
+                bool added = ItemManager.Instance.AddItem(customItem);
                 if (!added)
                 {
                     Jotunn.Logger.LogError("Failed to register broken broom item.");
